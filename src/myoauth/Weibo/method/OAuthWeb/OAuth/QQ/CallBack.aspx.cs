@@ -79,6 +79,7 @@ namespace OauthWeb.OAuth.QQ
                 if (Request.Form.Get("action") == "bind")
                 {
                     string openid = Session["Oauth_openid"].ToString();
+                    defaultPW = WapTool.right(openid, 4);
                     user_BLL userbll = new user_BLL(WapTool._InstanceName);
                     string userid = Request.Form.Get("touid");
                     string password = Request.Form.Get("topw");
