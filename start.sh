@@ -14,8 +14,9 @@ if ! mysqladmin ping >/dev/null 2>&1; then
 fi
 mysql <src/schema.sql
 
-pkill -f "fastcgi-mono-server4.exe /applications=/:$web" || true
-pkill -f "nginx -p $root/" || true
+pkill -f "fastcgi-mono-server4.exe /applications=/:" || true
+pkill -f "nginx -p .* -c nginx.conf" || true
+sleep 1
 nohup fastcgi-mono-server4 /applications=/:"$web",/qq:"$root/stubs/QQServer" /socket=tcp:127.0.0.1:9000 >.run/fastcgi.log 2>&1 &
 nohup nginx -p "$root/" -c nginx.conf >.run/nginx.log 2>&1 &
 timeout 120 bash -c 'until curl -sf -o /dev/null http://127.0.0.1:8080/qq/oauth2.0/authorize; do sleep 1; done'
