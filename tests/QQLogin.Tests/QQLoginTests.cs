@@ -80,10 +80,10 @@ public class QQLoginTests
         await SignIn(browser, run + 3);
         var sid = SignedIn(await browser.GetAsync(Reg));
         var userid = Bound(run + 3);
-        var password = OpenId(run + 3)[^4..];
+        var password = Md5(OpenId(run + 3)[^4..]);
         Assert.Equal($"昵称{run}3|1|{password}|新来的QQ会员", Scalar($"select concat(nickname,'|',sex,'|',password,'|',remark) from [user] where siteid=1000 and userid={userid}"));
         Assert.Equal("示例网站 欢迎您！", Scalar($"select title from wap_message where userid=1000 and touserid={userid}"));
-        var code = Md5(userid + password);
+        var code = Md5(userid + password[..6]);
         Assert.Equal(code, Scalar($"select sid from [user] where userid={userid}"));
         sid = Encoding.UTF8.GetString(Convert.FromBase64String(sid.Replace('-', '+').Replace('_', '/').Replace('.', '=')));
         Assert.Matches($"^1000_[0-9]+_{userid}_0_{code}$", sid);
@@ -114,12 +114,13 @@ public class QQLoginTests
     }
 
     [Fact]
-    public async Task CallBackWithoutASessionOrWithARefusedCodeSaysWhy()
+    public async Task CallBackWithoutASessionOrWithAnotherStateOrARefusedCodeSaysWhy()
     {
         var browser = Browser();
         Assert.Contains("请将浏览器开启cookies功能", await Page(browser.GetAsync(CallBack + "?code=x")));
-        await browser.GetAsync(Login + 1000);
-        var page = await Page(browser.GetAsync(CallBack + "?code=unknown"));
+        var state = HttpUtility.ParseQueryString((await browser.GetAsync(Login + 1000)).Headers.Location!.Query)["state"];
+        Assert.Contains("state参数与本次登录不符", await Page(browser.GetAsync(CallBack + "?code=unknown&state=x")));
+        var page = await Page(browser.GetAsync(CallBack + "?code=unknown&state=" + state));
         Assert.Contains("登录失败，原因:", page);
         Assert.DoesNotContain("?action=reg", page);
     }

@@ -121,6 +121,11 @@ namespace OauthWeb.OAuth.QQ
 
                     toReg(siteid, nickname, headimg,sex, defaultPW, openid);
                 }
+                else if (Request.Params["state"] != request_state)
+                {
+                    state = "0";
+                    stateINFO = "登录失败，state参数与本次登录不符，请返回重新登录！";
+                }
                 else
                 {
 
@@ -312,7 +317,7 @@ namespace OauthWeb.OAuth.QQ
                     new SqlParameter("@siteid", "" + siteid),
                     new SqlParameter("@username", "" + email1),
                     new SqlParameter("@nickname", "" + nickname2),
-                    new SqlParameter("@password", "" + userpassword),
+                    new SqlParameter("@password", "" + PubConstant.md5(userpassword)),
                     new SqlParameter("@sex", "" + mygender),
                     new SqlParameter("@mobile", idCard),
                     new SqlParameter("@email", email),
