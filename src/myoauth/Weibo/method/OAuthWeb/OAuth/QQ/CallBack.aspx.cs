@@ -129,15 +129,12 @@ namespace OauthWeb.OAuth.QQ
                 else
                 {
 
-                    QOpenClient qzContext = null;
-                    User QUser = null;
-                    
                     //获取回调参数code
                     string code = Request.Params["code"];
                     //根据code和requestState获取QOpenClient类的一个对象
-                    qzContext = new QOpenClient(code, request_state);
+                    QOpenClient qzContext = new QOpenClient(code, request_state);
                     //获取current_user对象并返回
-                    QUser = qzContext.GetCurrentUser();
+                    User QUser = qzContext.GetCurrentUser();
                     string openid2 = qzContext.OAuthToken.OpenId;
                     Session["Oauth_openid"] = openid2;
                     Session["Oauth_gender"] = QUser.Gender;
@@ -247,9 +244,8 @@ namespace OauthWeb.OAuth.QQ
 
                     if (WapTool.IsNumeric(myVo.MailServerUserName))
                     {
-                        wap2_mobile_UA_Model wapAgent = null;
                         BralaRia.ClassManager.BLL.wap2_mobile_UA_BLL mdBLL = new wap2_mobile_UA_BLL(BralaRia.ClassManager.Tool.WapTool._InstanceName);
-                        wapAgent = mdBLL.GetModel(long.Parse(myVo.MailServerUserName));
+                        wap2_mobile_UA_Model wapAgent = mdBLL.GetModel(long.Parse(myVo.MailServerUserName));
                         if (wapAgent != null)
                         {
                             cookieurl = myVo.MailServerUserName;
@@ -258,11 +254,7 @@ namespace OauthWeb.OAuth.QQ
                     }
 
 
-                    string host = System.Web.HttpContext.Current.Request.ServerVariables["HTTP_HOST"];
-                    string jsMainPage = host.Split('.')[0];
-                    String weburl = cookiestr ?? "";
-
-                    Response.Redirect("/myfile.aspx?siteid=" + siteid + "&sid=" + weburl);
+                    Response.Redirect("/myfile.aspx?siteid=" + siteid + "&sid=" + cookiestr);
 
                     Response.End();
 
@@ -291,17 +283,10 @@ namespace OauthWeb.OAuth.QQ
                 }
             }
 
-            string fileurl = "";
-            string fileurlbig = "";
             string email1 = "";
             string nickname2 = nickname;
-            string userpassword = pw;
-            string idCard = "";
-            string mygender = sex;
-            string email = "@";
             try
             {
-                nickname = WapTool.left(nickname, 16);
                 nickname2 = WapTool.left(nickname2, 16);
                 nickname2 = nickname2.Replace("'", "’").Replace("<", "《").Replace(">", "》");
 
@@ -317,10 +302,10 @@ namespace OauthWeb.OAuth.QQ
                     new SqlParameter("@siteid", "" + siteid),
                     new SqlParameter("@username", "" + email1),
                     new SqlParameter("@nickname", "" + nickname2),
-                    new SqlParameter("@password", "" + PubConstant.md5(userpassword)),
-                    new SqlParameter("@sex", "" + mygender),
-                    new SqlParameter("@mobile", idCard),
-                    new SqlParameter("@email", email),
+                    new SqlParameter("@password", "" + PubConstant.md5(pw)),
+                    new SqlParameter("@sex", "" + sex),
+                    new SqlParameter("@mobile", ""),
+                    new SqlParameter("@email", "@"),
                     new SqlParameter("@money", "" + siteVo.MailServerPassWord),
                     new SqlParameter("@lastloginip", "" + IP),
                     new SqlParameter("@maxperpage_content", "" + siteVo.MaxPerPage_Content),
@@ -356,8 +341,7 @@ namespace OauthWeb.OAuth.QQ
             catch (Exception ee)
             {
                 state = "0";
-                string temp = ee.ToString() + '\n';
-                stateINFO = " failed:" + temp;
+                stateINFO = " failed:" + ee + '\n';
             }
         }
 
