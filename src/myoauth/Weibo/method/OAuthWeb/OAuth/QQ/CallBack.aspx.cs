@@ -283,7 +283,7 @@ namespace OauthWeb.OAuth.QQ
                 }
             }
 
-            string email1 = "";
+            string username = "";
             string nickname2 = nickname;
             try
             {
@@ -291,7 +291,7 @@ namespace OauthWeb.OAuth.QQ
                 nickname2 = nickname2.Replace("'", "’").Replace("<", "《").Replace(">", "》");
 
 
-                email1 = "QQ" + string.Format("{0:MMddHHmmss}", System.DateTime.Now) + pw;
+                username = "QQ" + string.Format("{0:MMddHHmmss}", System.DateTime.Now) + pw;
                 string Interest = WapTool.getArryString(siteVo.Version, '|', 29);
                 if (Interest == "")
                     Interest = "这家伙很懒，什么都没留下！";
@@ -300,7 +300,7 @@ namespace OauthWeb.OAuth.QQ
                 strSql += "values(@siteid,@username,@nickname,@password,'02',@sex,@mobile,@email,@money,@lastloginip,@maxperpage_content,@remark,@headimg);select @@IDENTITY";
                 SqlParameter[] parameters = {
                     new SqlParameter("@siteid", "" + siteid),
-                    new SqlParameter("@username", "" + email1),
+                    new SqlParameter("@username", "" + username),
                     new SqlParameter("@nickname", "" + nickname2),
                     new SqlParameter("@password", "" + PubConstant.md5(pw)),
                     new SqlParameter("@sex", "" + sex),

@@ -30,12 +30,12 @@ namespace OauthWeb.OAuth.QQ
                 string scope = "get_user_info,add_share,list_album,upload_pic,check_page_fans,add_t,add_pic_t,del_t,get_repost_list,get_info,get_other_info,get_fanslist,get_idolist,add_idol,del_idol,add_one_blog,add_topic,get_tenpay_addr";
 
                 //作用为拼凑一个url，完成之后点击该url，出来一个QQ登录认证界面,返回客户端授权请求码Code和客户端回传过来的State状态参数
-                string CallBackURL = qzoneContext.GetAuthorizationUrl(state, scope);
+                string authorizationUrl = qzoneContext.GetAuthorizationUrl(state, scope);
 
                 Session["requeststate"] = state;
                 Session["Oauth_siteid"] = Request.QueryString.Get("siteid");
                 Session["Oauth_sid2"] = "";
-                Response.Redirect(CallBackURL);
+                Response.Redirect(authorizationUrl);
 
             }
             catch (Exception ee)
